@@ -11,15 +11,15 @@ internal static class ActionText
     public static string Describe(JsonObject action, Func<string, string?> namedLabel) => ProfileActions.Type(action) switch
     {
         null => Strings.Action_Nothing,
-        ProfileActions.TypeShortcut => ShortcutLabel(action, namedLabel) ?? Strings.Action_Nothing,
-        ProfileActions.TypeText => Localization.Format(Strings.Action_TypesText, ProfileActions.Str(action, "text") ?? ""),
-        ProfileActions.TypeClick => Button(ProfileActions.Str(action, "button")),
-        ProfileActions.TypeHold =>
+        var t when t == ProfileActions.TypeShortcut => ShortcutLabel(action, namedLabel) ?? Strings.Action_Nothing,
+        var t when t == ProfileActions.TypeText => Localization.Format(Strings.Action_TypesText, ProfileActions.Str(action, "text") ?? ""),
+        var t when t == ProfileActions.TypeClick => Button(ProfileActions.Str(action, "button")),
+        var t when t == ProfileActions.TypeHold =>
             ShortcutText.Modifiers(ProfileActions.Int(action, "modifiers") ?? 0) is { Length: > 0 } modifiers
                 ? Localization.Format(Strings.Action_Holds, modifiers)
                 : Strings.Action_Nothing,
-        ProfileActions.TypePad => Pad(ProfileActions.Str(action, "pad")),
-        ProfileActions.TypeNone => Strings.Action_Nothing,
+        var t when t == ProfileActions.TypePad => Pad(ProfileActions.Str(action, "pad")),
+        var t when t == ProfileActions.TypeNone => Strings.Action_Nothing,
         var other => Localization.Format(Strings.Action_Unknown, other),
     };
 

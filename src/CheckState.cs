@@ -17,4 +17,6 @@ public enum CheckState
     Attention,
     /// <summary>A real failure.</summary>
     Problem,
+    /// <summary>Not known: left out of the summary.</summary>
+    Unknown,
 }

@@ -164,7 +164,7 @@ public static class H264Encoders
 			{
 				// Only the last non-empty stderr line is kept, cut to 160 characters, so the probe
 				// summary stays one readable line.
-				string reason = (err.IsCompletedSuccessfully ? err.Result : "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? "";
+				string reason = (err.IsCompletedSuccessfully ? err.Result : "").Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0) ?? "";
 				if (reason.Length > 160) reason = reason[..160];
 				return $"exit {p.ExitCode}{(reason.Length > 0 ? ": " + reason : "")}";
 			}
@@ -174,7 +174,7 @@ public static class H264Encoders
 			bool sps = false, pps = false, idr = false;
 			// A parameter set that is not an SPS is counted as a PPS, so both flags need at least
 			// one of each type in the output.
-			var parser = new AnnexBParser { OnParameterSet = nal => { if ((nal[0] & 0x1f) == (int)AnnexBParser.NalType.SequenceParameterSet) sps = true; else pps = true; }, OnAccessUnit = (_, key) => idr |= key };
+			var parser = new AnnexBParser { OnParameterSet = nal => { if ((nal[0] & 0x1f) == 7) sps = true; else pps = true; }, OnAccessUnit = (_, key) => idr |= key };
 			// GetBuffer may be longer than the data, so only Length bytes are parsed.
 			parser.Push(stdout.GetBuffer().AsSpan(0, (int)stdout.Length));
 			parser.Flush();

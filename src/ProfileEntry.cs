@@ -21,13 +21,13 @@ public sealed record ProfileEntry(Profile Profile, ProfileOrigin Origin)
         IReadOnlyList<Profile> inEffect, IReadOnlyList<Profile> user, Func<string, bool> hasPreset,
         StringComparer? order = null)
     {
-        // Origin rule: a profile missing from the user set is Bundled; a user profile with a
+        // Origin rule: a profile missing from the user set is BuiltIn; a user profile with a
         // preset is EditedPreset; otherwise it is Custom. Keys compare ordinally here.
         var userKeys = user.Select(p => p.AppKey).ToHashSet(StringComparer.Ordinal);
         // Names sort by current culture, ignoring case, unless the caller passes another comparer.
         order ??= StringComparer.CurrentCultureIgnoreCase;
         return inEffect.Select(p => new ProfileEntry(p,
-                !userKeys.Contains(p.AppKey) ? ProfileOrigin.Bundled
+                !userKeys.Contains(p.AppKey) ? ProfileOrigin.BuiltIn
                     : hasPreset(p.AppKey) ? ProfileOrigin.EditedPreset : ProfileOrigin.Custom))
             .OrderBy(e => e.IsEveryOtherApp ? 1 : 0)
             .ThenBy(e => e.Profile.Name, order)

@@ -125,7 +125,7 @@ static class SelfTest
         // An empty check list would pass here. Every group adds at least one check before it can
         // throw, though, so the list is never empty.
         var ok = checks.All(c => c.Ok);
-        var json = JsonSerializer.Serialize(new { ok, checks }, new JsonSerializerOptions(Wire.Json) { WriteIndented = true });
+        var json = JsonSerializer.Serialize(new { ok, checks }, new JsonSerializerOptions(ObviNixInput.Json) { WriteIndented = true });
 
         Console.Out.WriteLine(json);
         Console.Out.Flush();
@@ -180,13 +180,13 @@ static class SelfTest
             var plan = ShortcutPlanner.Plan(KeySpec.FromChar("z", 29), 2, l, "tap");
             // Modifiers 2 is Control alone. The planner must keep the AZERTY scan 0x11 for 'z' and
             // must not add Shift.
-            add("plan.ctrlZ", plan.Kind == PlanKind.Tap && plan.Key.Vk == 'Z' && plan.Key.Scan == 0x11 && plan.Modifiers == 2,
+            add("plan.ctrlZ", plan.Kind == PlanKind.Key && plan.Key.Vk == 'Z' && plan.Key.Scan == 0x11 && plan.Modifiers == 2,
                 $"{plan.Kind} vk 0x{plan.Key.Vk:X2} scan 0x{plan.Key.Scan:X2} mods {plan.Modifiers}");
 
             // AZERTY digits are shifted, so Ctrl+1 resolves to a tap with Control and Shift.
             var digit = ShortcutPlanner.Plan(KeySpec.FromChar("1", 30), 2, l, "tap");
             // Modifiers 3 is Control (2) plus Shift (1), which the digit needs on this layout.
-            add("plan.ctrl1", digit.Kind == PlanKind.Tap && digit.Key.Vk == '1' && digit.Modifiers == 3,
+            add("plan.ctrl1", digit.Kind == PlanKind.Key && digit.Key.Vk == '1' && digit.Modifiers == 3,
                 $"{digit.Kind} vk 0x{digit.Key.Vk:X2} mods {digit.Modifiers} (AZERTY digits need Shift)");
 
             var at = ShortcutPlanner.Plan(KeySpec.FromChar("@", null), 0, l, "tap");
@@ -204,7 +204,7 @@ static class SelfTest
             // Typed on the French layout: letters and the shifted digit come back as keys,
             // while '@' (AltGr+0 on AZERTY) must come back as a text step.
             var steps = TextPlanner.Plan("azerty1@", 0, l, new HostKeyState(false, false, false));
-            var got = string.Join(" ", steps.Select(s => s.Kind == StepKind.Key
+            var got = string.Join(" ", steps.Select(s => s.Kind == TextStepKind.Key
                 ? $"{(s.Shift ? "+" : "")}{(char)s.Key.Vk}/{s.Key.Scan:X2}"
                 : $"U+{(int)s.Units[0]:X4}"));
             // Each step prints as vk/scan in hex. "+" marks a shifted key, and a text step prints

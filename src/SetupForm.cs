@@ -401,7 +401,7 @@ public sealed partial class SetupForm : Form
                 Tag = s.Item,
                 Name = "action-" + s.Item,
                 Size = new(System.Windows.Forms.TextRenderer.MeasureText(label, font).Width + Theme.Px(this, 32),
-                           (int)font.GetHeight(DeviceDpi) + Theme.Px(this, 16)),
+                           (int)font.GetHeight(Theme.Px(this, 96)) + Theme.Px(this, 16)),
                 Margin = new(Theme.Px(this, 10), 0, 0, 0),
                 Anchor = AnchorStyles.Top,
                 AccessibleName = label,
@@ -452,7 +452,7 @@ public sealed partial class SetupForm : Form
             Primary = SetupRules.Overall(_items) != CheckState.Problem,
             Font = font,
             Size = new(Math.Max(Theme.Px(this, 96), System.Windows.Forms.TextRenderer.MeasureText(Strings.Setup_Done, font).Width + Theme.Px(this, 32)),
-                       (int)font.GetHeight(DeviceDpi) + Theme.Px(this, 16)),
+                       (int)font.GetHeight(Theme.Px(this, 96)) + Theme.Px(this, 16)),
             AccessibleName = Strings.Setup_Done, AccessibleRole = AccessibleRole.PushButton,
             Margin = new(0),
         };

@@ -7,5 +7,5 @@ public sealed record SetupStatus(
     SetupItem Item,
     CheckState State,
     SetupMessage Message,
-    SetupAction Action,
+    SetupAction Action = SetupAction.None,
     params string[] Args);

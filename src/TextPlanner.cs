@@ -102,7 +102,7 @@ public static class TextPlanner
         // which one yields the glyph.
         foreach (var shift in new[] { needsShift, !needsShift })
             if (layout.Translate(vk, scanned, shift, state.CapsLock) == glyph)
-                return TextStep.Press(key, Shift: shift);
+                return TextStep.Press(key, shift: shift);
         return null;
     }
 }

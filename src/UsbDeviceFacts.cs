@@ -9,7 +9,7 @@ public sealed record UsbDeviceFacts(
     IReadOnlyList<string> CompatibleIds,
     bool HasDriver) {
 
-    public static readonly IReadOnlySet<int> AndroidVendors = new HashSet<int>
+    public static readonly ISet<int> AndroidVendors = new HashSet<int>
     {
         0x18D1, 0x04E8, 0x17EF, 0x2717, 0x22B8, 0x12D1, 0x339B, 0x2A70,
         0x22D9, 0x2D95, 0x0FCE, 0x1004, 0x0B05, 0x2E04, 0x1BBB, 0x19D2,

@@ -1,0 +1,27 @@
+# PadWin: build everything (stubs included), run the tests, start the program. See README.md.
+CONFIG ?= Debug
+APP := src/bin/$(CONFIG)/net48
+TESTS := tests/PadWin.Tests/bin/$(CONFIG)/net48
+XUNIT := $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+export MONO_IOMAP := all
+
+.PHONY: build test run selftest clean
+
+build:
+	$(MAKE) -C stubs
+	dotnet build tests/PadWin.Tests/PadWin.Tests.csproj -c $(CONFIG) -nologo -v q
+	cp stubs/out/*.so $(APP)/
+	cp stubs/out/*.so $(TESTS)/
+
+test: build
+	xvfb-run -a mono $(XUNIT) $(TESTS)/PadWin.Tests.dll -parallel none
+
+run: build
+	$(if $(DISPLAY),,xvfb-run -a) mono $(APP)/PadWin.exe $(ARGS)
+
+selftest: build
+	mono $(APP)/PadWin.exe --selftest
+
+clean:
+	$(MAKE) -C stubs clean
+	rm -rf src/bin src/obj tests/PadWin.Tests/bin tests/PadWin.Tests/obj
