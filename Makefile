@@ -8,10 +8,9 @@ export MONO_IOMAP := all
 .PHONY: build test run selftest clean
 
 build:
-	$(MAKE) -C stubs
+	$(MAKE) -C stubs && mkdir -p stubs/out
 	dotnet build tests/PadWin.Tests/PadWin.Tests.csproj -c $(CONFIG) -nologo -v q
-	cp stubs/out/*.so $(APP)/
-	cp stubs/out/*.so $(TESTS)/
+	find stubs/out -name '*.so' -exec cp {} $(APP)/ \; -exec cp {} $(TESTS)/ \;
 
 test: build
 	xvfb-run -a mono $(XUNIT) $(TESTS)/PadWin.Tests.dll -parallel none
@@ -23,5 +22,5 @@ selftest: build
 	mono $(APP)/PadWin.exe --selftest
 
 clean:
-	$(MAKE) -C stubs clean
+	$(MAKE) -C stubs && mkdir -p stubs/out clean
 	rm -rf src/bin src/obj tests/PadWin.Tests/bin tests/PadWin.Tests/obj
