@@ -86,3 +86,6 @@ public static class InputInjector { public static (bool ok, int error) ProbePen(
 public static class WgcCapture { public static bool? PropertyPresent(string name) => null; public static bool Available => false; }
 public static class HostInfo { public static IReadOnlyList<string> Capabilities => []; }
 static class _TempMain { [STAThread] static void Main() { } }
+
+// ---- profiles window (ProfilesForm.cs): the tray's Profiles item opens it
+public sealed class ProfilesForm : Form { public static void Open(ProfileStore store) { } }
