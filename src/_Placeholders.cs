@@ -50,24 +50,6 @@ public enum PointerKind { Pen, Eraser }
 public class ProfileDraft { public sealed class KeyRef { public string Name = ""; public JsonObject? Action; public JsonObject Key = new(); } }
 public static class WindowsApps { public sealed record AppInfo(string Name, string BundleId); public static string AppKeyFor(string exe) => exe; }
 
-// ---- server (ServerController.cs, IosUsbBridge.cs)
-public class ServerController
-{
-    public enum Quality { Retina, Balanced, Performance }
-    public bool RequirePairingCode { get; set; }
-    public int PairedCount => 0;
-    public void ForgetPairedDevices() { }
-    public Quality CurrentQuality => Quality.Balanced;
-    public void SetQuality(Quality q) { OnStateChanged?.Invoke(); }
-    public bool AppleUsbServiceReady => false;
-    public int? RttMillis => null;
-    public IReadOnlyList<string> DisplayNames => [];
-    public event Action? OnStateChanged;
-    public bool RescanAdb() => false;
-    public (bool, IReadOnlyList<AdbDevice>, IReadOnlyList<UsbDeviceFacts>?) AndroidUsb => (false, [], null);
-}
-public static class IosUsbBridge { public static bool IsServiceInstalled() => false; }
-
 // ---- host input (KeyboardLayouts.cs, Win32KeyLayout.cs, TouchInjector.cs, InputInjector.cs, WgcCapture.cs, HostInfo.cs)
 public static class KeyboardLayouts
 {
@@ -85,7 +67,6 @@ public static class TouchInjector { public static (bool ok, int error, int struc
 public static class InputInjector { public static (bool ok, int error) ProbePen() => default; }
 public static class WgcCapture { public static bool? PropertyPresent(string name) => null; public static bool Available => false; }
 public static class HostInfo { public static IReadOnlyList<string> Capabilities => []; }
-static class _TempMain { [STAThread] static void Main() { } }
 
 // ---- profiles window (ProfilesForm.cs): the tray's Profiles item opens it
 public sealed class ProfilesForm : Form { public static void Open(ProfileStore store) { } }
