@@ -2,46 +2,6 @@
 using System.Text.Json.Nodes;
 namespace PadWin;
 
-// ---- window kit (Theme.cs, Fluent.cs, controls)
-public static class Theme
-{
-    public static event Action? Changed;
-    public static int Px(Control c, int v) => v;
-    public static Font Scaled(Font f, float s) => f;
-    public static float TextScale => 1;
-    public static Font Body => SystemFonts.DefaultFont; public static Font BodyStrong => Body; public static Font Caption => Body; public static Font Subtitle => Body; public static Font Title => Body;
-    public static Font Icon(float size) => Body;
-    public static bool HasIconFont => false;
-    public static Color Bg, Card, Stroke, TextPrimary, TextSecondary, TextTertiary, Accent, AccentHover, AccentSoft, OnAccent, Success, Warning;
-    public static bool IsDark => false;
-    public static Color Blend(Color a, Color b, float t) => a;
-    public static void FillRounded(Graphics g, RectangleF r, int radius, Color fill, Color? stroke = null) { }
-    public static void ApplyChrome(Form f, bool dialog) { Changed?.Invoke(); }
-}
-
-public static class Fluent
-{
-    public static Label Text(string text, Font font, Color color, int width, Color back) => new();
-    public static void StyleInput(TextBox box) { }
-    public static void ApplyDirection(Form form) { }
-}
-
-public class FluentButton : Button { public bool Primary { get; set; } public bool Selected { get; set; } }
-
-public class ToggleSwitch : Control { public bool Checked { get; set; } public event EventHandler? CheckedChanged; void X() => CheckedChanged?.Invoke(this, EventArgs.Empty); }
-
-public class FluentDropDown : Control
-{
-    public sealed record Option(string Value, string Text);
-    public IReadOnlyList<Option> Options { get; set; } = [];
-    public string? SelectedValue { get; set; }
-    public event EventHandler? SelectionChanged; void X() => SelectionChanged?.Invoke(this, EventArgs.Empty);
-}
-
-public class Card : Panel { }
-
-public class StatusMark : Control { public CheckState State { get; set; } public static Color ColorOf(CheckState s) => Color.Empty; }
-
 // ---- pen (PenSession)
 public enum PencilPhase { Hover, Down, Moved, Up, HoverExit, Cancel }
 public enum PointerKind { Pen, Eraser }
