@@ -2,7 +2,7 @@
 CONFIG ?= Debug
 APP := src/bin/$(CONFIG)/net48
 TESTS := tests/PadWin.Tests/bin/$(CONFIG)/net48
-XUNIT := $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+XUNIT := $(or $(NUGET_PACKAGES),$(HOME)/.nuget/packages)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 export MONO_IOMAP := all
 
 .PHONY: build test run selftest clean
