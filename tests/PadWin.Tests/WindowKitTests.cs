@@ -28,7 +28,7 @@ public class WindowKitTests
     public static TheoryData<string> Windows => ["settings", "setup", "prereq", "duplicate", "shortcut", "action", "key"];
 
     [Theory, MemberData(nameof(Windows))]
-    public void EveryWindowOpensAndEscapeClosesIt(string window)
+    public void EveryWindowOpensAndCancelOrEscapeClosesIt(string window)
     {
         Form form = window switch
         {
@@ -44,7 +44,11 @@ public class WindowKitTests
         Application.DoEvents();
         Assert.True(form.Visible);
 
-        KeyDown(form, Keys.Escape);
+        // The edit dialogs by their Cancel button (in the shortcut dialog Escape is a key to record).
+        if (form is EditDialog)
+            All<FluentButton>(form).Single(b => b.Text == Strings.Common_Cancel).PerformClick();
+        else
+            KeyDown(form, Keys.Escape);
         Assert.True(form.IsDisposed);
     }
 
