@@ -91,7 +91,7 @@ public static partial class ObviNixInput
     /// the app.</summary>
     public static string DescribeLoadFailure(Exception e, bool? fileExists = null)
     {
-        var lib = OperatingSystem.IsWindows() ? "obvinix_input_ffi.dll" : "libmycnc_input_ffi";
+        var lib = OperatingSystem.IsWindows() ? "obvinix_input_ffi.dll" : "libobvinix_input_ffi";
         // Present but not loadable means a dependency of the core is missing.
         if (e is DllNotFoundException && (fileExists ?? LibraryIsPresent()))
             return $"PadWin can't start: {lib} (the input core) is next to PadWin.exe but can't be loaded, because a library " +
@@ -114,7 +114,7 @@ public static partial class ObviNixInput
     private static bool LibraryIsPresent()
     {
         var lib = OperatingSystem.IsWindows() ? "obvinix_input_ffi.dll"
-                : OperatingSystem.IsMacOS() ? "libmycnc_input_ffi.dylib" : "libmycnc_input_ffi.so";
+                : OperatingSystem.IsMacOS() ? "libobvinix_input_ffi.dylib" : "libobvinix_input_ffi.so";
         try { return File.Exists(Path.Combine(AppContext.BaseDirectory, lib)); }
         catch { return false; }
     }
