@@ -13,7 +13,7 @@ build:
 	find stubs/out -name '*.so' -exec cp {} $(APP)/ \; -exec cp {} $(TESTS)/ \;
 
 test: build
-	xvfb-run -a mono $(XUNIT) $(TESTS)/PadWin.Tests.dll -parallel none
+	xvfb-run -a mono $(XUNIT) $(TESTS)/PadWin.Tests.dll -parallel none -noshadow
 
 run: build
 	$(if $(DISPLAY),,xvfb-run -a) mono $(APP)/PadWin.exe $(ARGS)

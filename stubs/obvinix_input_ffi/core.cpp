@@ -340,7 +340,8 @@ static json guard(const json& a)
     if (opt(res, "foundOnLayout") == true) return {{"post", true}, {"useHid", false}};
     const json& key = msg["key"];
     std::string ch = key.value("char", "");
-    json hid = key.contains("hid") ? key["hid"] : usKeyFor(ch).is_null() ? json() : usKeyFor(ch)["hid"];
+    // Going by the US key means sending the message's own HID: without one there is nothing to go by.
+    json hid = opt(key, "hid");
     json mods = opt(res, "modifiers");
     int literal = mods.is_number_integer() ? mods.get<int>() : msg["modifiers"].get<int>();
     json types = opt(res, "fallbackTypes");
