@@ -11,7 +11,7 @@ public sealed class ServerController
 {
     public enum Quality { Retina, Balanced, Performance }
 
-    private readonly string _file;
+    private readonly string? _file;
     private readonly object _gate = new();
     private bool _requirePairingCode = true;
     private Quality _quality = Quality.Balanced;
@@ -22,13 +22,14 @@ public sealed class ServerController
     /// <summary>Raised after a setting changes, on the thread that changed it.</summary>
     public event Action? OnStateChanged;
 
-    public ServerController(string file)
+    /// <summary>A null file keeps the settings in memory only, as ProfileStore does.</summary>
+    public ServerController(string? file = null)
     {
         _file = file;
         try
         {
             // A missing or unreadable file leaves the defaults; unknown lines are passed over.
-            if (File.Exists(file))
+            if (file is not null && File.Exists(file))
                 foreach (var line in File.ReadAllLines(file))
                 {
                     int eq = line.IndexOf('=');
@@ -138,18 +139,23 @@ public sealed class ServerController
         lock (_gate)
         {
             if (!apply()) return;
-            var lines = new List<string> { $"requirePairingCode={_requirePairingCode}", $"quality={_quality}" };
-            lines.AddRange(_paired.Select(p => "paired=" + p));
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
-                File.WriteAllLines(_file, lines);
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-            {
-                Console.WriteLine($"[server] can't save {_file}: {e.Message}");
-            }
+            if (_file is not null) Save(_file);
         }
         OnStateChanged?.Invoke();
+    }
+
+    private void Save(string file)
+    {
+        var lines = new List<string> { $"requirePairingCode={_requirePairingCode}", $"quality={_quality}" };
+        lines.AddRange(_paired.Select(p => "paired=" + p));
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllLines(file, lines);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            Console.WriteLine($"[server] can't save {file}: {e.Message}");
+        }
     }
 }
