@@ -42,6 +42,7 @@ static class Program
         using var store = new ProfileStore(Path.Combine(DataDir, "profiles.json"));
         using var tray = Tray(server, store);
         if (SetupForm.FirstRun) SetupForm.Open(server);
+        Console.WriteLine("[start] running");
         Application.Run();
         return 0;
     }

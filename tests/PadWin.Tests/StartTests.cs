@@ -5,7 +5,7 @@ namespace PadWin.Tests;
 
 public class StartTests : TempData
 {
-    /// <summary>Starts PadWin.exe as a user would, with this test's data folders, until its trace has begun.</summary>
+    /// <summary>Starts PadWin.exe as a user would, with this test's data folders, until it is running.</summary>
     string Start(params string[] args)
     {
         var info = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "PadWin.exe")}\" {string.Join(" ", args)}") { UseShellExecute = false };
@@ -15,7 +15,7 @@ public class StartTests : TempData
         for (int i = 0; i < 300 && !p.HasExited; i++)
         {
             Thread.Sleep(100);
-            try { if (File.ReadAllText(log).Contains("[start] PadWin")) break; } catch (IOException) { }
+            try { if (File.ReadAllText(log).Contains("[start] running")) break; } catch (IOException) { }
         }
         try { p.Kill(); } catch { }
         p.WaitForExit();
@@ -23,42 +23,30 @@ public class StartTests : TempData
     }
 
     [Fact]
-    public void StartTracesInTheDataFolderKeepingThePreviousAndTakesTheLanguage()
+    public void StartKeepsThePreviousTraceTakesTheLanguageAndOpensSetupOnFirstRun()
     {
+        Directory.CreateDirectory(Config);
+        File.WriteAllText(Path.Combine(Config, "skip-apple-prereq.txt"), "1");
         Assert.Contains("language fr", Start("--lang=fr"));
+        Assert.True(File.Exists(Path.Combine(Config, "setup-shown.txt")));
         Assert.DoesNotContain("language fr", Start());
         Assert.Contains("language fr", File.ReadAllText(Path.Combine(Config, "padwin.old.log")));
     }
 
     [Fact]
-    public void TrayMenuOpensTheWindowsAndQuitEndsTheLoop()
+    public void TrayMenuOpensTheWindows()
     {
+        // Quit is left to a real start: on Mono, Application.Exit's quit message goes to the
+        // thread that first used WinForms, which in a test run may be another test's.
         var server = new ServerController(Path.Combine(Config, "settings.txt"));
         using var store = new ProfileStore(null);
-        var opened = new List<string>();
-        bool ended = false;
-        var ui = new Thread(() =>
-        {
-            using var tray = Program.Tray(server, store);
-            var items = tray.ContextMenuStrip.Items.Cast<ToolStripItem>().ToDictionary(i => i.Text);
-            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) =>
-            {
-                timer.Stop();
-                items[Strings.Tray_Settings].PerformClick();
-                items[Strings.Tray_Setup].PerformClick();
-                opened.AddRange(Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name));
-                items[Strings.Tray_Quit].PerformClick();
-            };
-            timer.Start();
-            Application.Run();
-            ended = Application.OpenForms.Count == 0;
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
+        using var tray = Program.Tray(server, store);
+        var items = tray.ContextMenuStrip.Items.Cast<ToolStripItem>().ToDictionary(i => i.Text);
+        items[Strings.Tray_Settings].PerformClick();
+        items[Strings.Tray_Setup].PerformClick();
+        var opened = Application.OpenForms.Cast<Form>().ToList();
+        opened.ForEach(f => f.Close());
 
-        Assert.True(ui.Join(30_000));
-        Assert.True(ended);
-        Assert.Equal(["SettingsForm", "SetupForm"], opened);
+        Assert.Equal(["SettingsForm", "SetupForm"], opened.Select(f => f.GetType().Name));
     }
 }
