@@ -68,23 +68,6 @@ public class ServerController
 }
 public static class IosUsbBridge { public static bool IsServiceInstalled() => false; }
 
-// ---- host input (KeyboardLayouts.cs, Win32KeyLayout.cs, TouchInjector.cs, InputInjector.cs, WgcCapture.cs, HostInfo.cs)
-public static class KeyboardLayouts
-{
-    public static uint MapVirtualKeyEx(uint code, uint mapType, nint hkl) => 0;
-    public static nint Load(string kliD) => 0;
-    public static void Unload(nint hkl) { }
-    public static LayoutInfoMessage Describe(nint hkl) => null!;
-}
-public sealed class Win32KeyLayout(nint hkl) : IKeyLayout
-{
-    public short VkKeyScan(char ch) => 0; public ushort ScanFromVk(ushort vk) => 0; public ushort VkFromScan(ushort scan) => 0;
-    public string Translate(ushort vk, ushort scan, bool shift, bool capsLock) => ""; public string Name => hkl.ToString();
-}
-public static class TouchInjector { public static (bool ok, int error, int structSize) Probe() => default; }
-public static class InputInjector { public static (bool ok, int error) ProbePen() => default; }
-public static class WgcCapture { public static bool? PropertyPresent(string name) => null; public static bool Available => false; }
-public static class HostInfo { public static IReadOnlyList<string> Capabilities => []; }
 static class _TempMain { [STAThread] static void Main() { } }
 
 // ---- profiles window (ProfilesForm.cs): the tray's Profiles item opens it
