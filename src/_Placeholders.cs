@@ -46,10 +46,6 @@ public class StatusMark : Control { public CheckState State { get; set; } public
 public enum PencilPhase { Hover, Down, Moved, Up, HoverExit, Cancel }
 public enum PointerKind { Pen, Eraser }
 
-// ---- profiles (ProfileDraft.cs, WindowsApps.cs)
-public class ProfileDraft { public sealed class KeyRef { public string Name = ""; public JsonObject? Action; public JsonObject Key = new(); } }
-public static class WindowsApps { public sealed record AppInfo(string Name, string BundleId); public static string AppKeyFor(string exe) => exe; }
-
 // ---- server (ServerController.cs, IosUsbBridge.cs)
 public class ServerController
 {
@@ -86,6 +82,3 @@ public static class InputInjector { public static (bool ok, int error) ProbePen(
 public static class WgcCapture { public static bool? PropertyPresent(string name) => null; public static bool Available => false; }
 public static class HostInfo { public static IReadOnlyList<string> Capabilities => []; }
 static class _TempMain { [STAThread] static void Main() { } }
-
-// ---- profiles window (ProfilesForm.cs): the tray's Profiles item opens it
-public sealed class ProfilesForm : Form { public static void Open(ProfileStore store) { } }
