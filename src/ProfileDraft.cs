@@ -45,10 +45,10 @@ public sealed class ProfileDraft
 
     /// <summary>The quick-key groups' names, in order; the index is what KeyDialog's group is.</summary>
     public IReadOnlyList<string> Groups =>
-        (_json["quickKeys"] as JsonArray ?? []).Select(g => ProfileActions.Str(g!, "name") ?? "").ToList();
+        (_json["groups"] as JsonArray ?? []).Select(g => ProfileActions.Str(g!, "name") ?? "").ToList();
 
     public IReadOnlyList<KeyRef> Keys(int group) =>
-        (_json["quickKeys"]![group]?["keys"] as JsonArray ?? []).OfType<JsonObject>().Select(k => new KeyRef(k)).ToList();
+        (_json["groups"]![group]?["keys"] as JsonArray ?? []).OfType<JsonObject>().Select(k => new KeyRef(k)).ToList();
 
     /// <summary>
     /// A new key (key null) or an edited one, into group <paramref name="group"/>, or into a new
@@ -65,7 +65,7 @@ public sealed class ProfileDraft
         else body["color"] = color;
         body["repeat"] = repeat;
 
-        JsonArray groups = Member(_json, "quickKeys", () => new JsonArray());
+        JsonArray groups = Member(_json, "groups", () => new JsonArray());
         if (group < 0)
         {
             groups.Add(new JsonObject { ["name"] = newGroup, ["keys"] = new JsonArray() });

@@ -182,13 +182,7 @@ public sealed class ProfilesForm : Form
                 bar.Controls.Add(Button("delete", Strings.Profiles_Delete, Strings.Profiles_Delete,
                     () => Remove(entry, Strings.Profiles_DeleteConfirm)));
             _stack.Controls.Add(bar);
-            if (_refused != null)
-            {
-                Label why = Fluent.Text(_refused, _body, Theme.Warning, Inner, Theme.Bg);
-                why.Name = "refused";
-                why.Margin = new Padding(0, Theme.Px(this, 8), 0, 0);
-                _stack.Controls.Add(why);
-            }
+            if (_refused != null) Hint(_refused, Theme.Warning).Name = "refused";
 
             Section(Strings.Profiles_TabGestures);
             foreach (string slot in ActionSlots.Gestures) SlotRow(slot);
@@ -323,11 +317,20 @@ public sealed class ProfilesForm : Form
         });
     }
 
-    private void Hint(string text)
+    private Label Hint(string text, Color? color = null)
     {
-        Label l = Fluent.Text(text, _caption, Theme.TextSecondary, Inner, Theme.Bg);
-        l.Margin = new Padding(0, Theme.Px(this, 2), 0, Theme.Px(this, 4));
+        Label l = new()
+        {
+            Text = text,
+            Font = _caption,
+            ForeColor = color ?? Theme.TextSecondary,
+            AutoSize = true,
+            MaximumSize = new Size(Inner, 0),
+            Margin = new Padding(0, Theme.Px(this, 2), 0, Theme.Px(this, 4)),
+            BackColor = Theme.Bg,
+        };
         _stack.Controls.Add(l);
+        return l;
     }
 
     /// <summary>
