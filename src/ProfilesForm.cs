@@ -215,7 +215,10 @@ public sealed class ProfilesForm : Form
             }
             if (Enumerable.Range(0, groups.Count).All(g => _draft.Keys(g).Count == 0))
                 Hint(Strings.Profiles_NoKeys);
-            _stack.Controls.Add(Button("addKey", Strings.Profiles_AddKey, Strings.Profiles_AddKey, () => EditKey(null, 0)));
+            FluentButton add = Button("addKey", Strings.Profiles_AddKey, Strings.Profiles_AddKey, () => EditKey(null, 0));
+            // The bottom margin keeps the window's padding below the last row when scrolled down.
+            add.Margin = new Padding(0, Theme.Px(this, 8), 0, Theme.Px(this, 24));
+            _stack.Controls.Add(add);
         }
         _stack.ResumeLayout();
     }
