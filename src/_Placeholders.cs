@@ -6,10 +6,6 @@ namespace PadWin;
 public enum PencilPhase { Hover, Down, Moved, Up, HoverExit, Cancel }
 public enum PointerKind { Pen, Eraser }
 
-// ---- profiles (ProfileDraft.cs, WindowsApps.cs)
-public class ProfileDraft { public sealed class KeyRef { public string Name = ""; public JsonObject? Action; public JsonObject Key = new(); } }
-public static class WindowsApps { public sealed record AppInfo(string Name, string BundleId); public static string AppKeyFor(string exe) => exe; }
-
 // ---- server (ServerController.cs, IosUsbBridge.cs)
 public class ServerController
 {
@@ -29,6 +25,3 @@ public class ServerController
 public static class IosUsbBridge { public static bool IsServiceInstalled() => false; }
 
 static class _TempMain { [STAThread] static void Main() { } }
-
-// ---- profiles window (ProfilesForm.cs): the tray's Profiles item opens it
-public sealed class ProfilesForm : Form { public static void Open(ProfileStore store) { } }
