@@ -2,10 +2,6 @@
 using System.Text.Json.Nodes;
 namespace PadWin;
 
-// ---- pen (PenSession)
-public enum PencilPhase { Hover, Down, Moved, Up, HoverExit, Cancel }
-public enum PointerKind { Pen, Eraser }
-
 // ---- server (ServerController.cs, IosUsbBridge.cs)
 public class ServerController
 {
