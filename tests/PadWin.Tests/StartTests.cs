@@ -44,9 +44,10 @@ public class StartTests : TempData
         var items = tray.ContextMenuStrip.Items.Cast<ToolStripItem>().ToDictionary(i => i.Text);
         items[Strings.Tray_Settings].PerformClick();
         items[Strings.Tray_Setup].PerformClick();
+        items[Strings.Tray_Profiles].PerformClick();
         var opened = Application.OpenForms.Cast<Form>().ToList();
         opened.ForEach(f => f.Close());
 
-        Assert.Equal(["SettingsForm", "SetupForm"], opened.Select(f => f.GetType().Name));
+        Assert.Equal(["SettingsForm", "SetupForm", "ProfilesForm"], opened.Select(f => f.GetType().Name));
     }
 }
