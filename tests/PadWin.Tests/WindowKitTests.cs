@@ -7,7 +7,7 @@ namespace PadWin.Tests;
 
 // The windows, driven the way the user drives them: clicks and keys reach the controls' own
 // handlers. They run under xvfb-run (make test).
-public class WindowKitTests
+public class WindowKitTests : TempData
 {
     static ServerController Server() => new();
 
