@@ -65,10 +65,8 @@ namespace PadWin
             /// <summary>The grey hint shown while the box is empty (EM_SETCUEBANNER).</summary>
             public string PlaceholderText
             {
-                get => box.Tag as string ?? "";
                 set
                 {
-                    box.Tag = value;
                     void Apply()
                     {
                         try { SendMessage(box.Handle, 0x1501, IntPtr.Zero, value); }
