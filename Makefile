@@ -25,5 +25,5 @@ selftest: build
 	mono $(APP)/PadWin.exe --selftest
 
 clean:
-	$(MAKE) -C stubs && mkdir -p stubs/out clean
+	$(MAKE) -C stubs clean
 	rm -rf src/bin src/obj tests/PadWin.Tests/bin tests/PadWin.Tests/obj

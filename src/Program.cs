@@ -54,6 +54,20 @@ static class Program
         menu.Items.Add(Strings.Tray_Settings, null, (_, _) => SettingsForm.Open(server));
         menu.Items.Add(Strings.Tray_Setup, null, (_, _) => SetupForm.Open(server));
         menu.Items.Add(Strings.Tray_Profiles, null, (_, _) => ProfilesForm.Open(store));
+        // Offered only while the device service is missing; looked at again each time the menu opens.
+        var apple = menu.Items.Add(ApplePrereq.TrayItem, null, (_, _) => ApplePrereq.OpenStore());
+        menu.Opening += (_, _) => (apple.Text, apple.Available) = (ApplePrereq.TrayItem, !IosUsbBridge.IsServiceInstalled());
+        // The choice takes effect on the next start; the item in force is the one this start runs in.
+        var language = new ToolStripMenuItem(Strings.Tray_Language);
+        void Choose(string name)
+        {
+            Localization.Save(name);
+            MessageBox.Show(Strings.Language_RestartBody, Strings.Language_RestartTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+        language.DropDownItems.Add(new ToolStripMenuItem(Strings.Tray_LanguageWindows, null, (_, _) => Choose("")) { Checked = Localization.Override is null });
+        foreach (var c in Localization.Available())
+            language.DropDownItems.Add(new ToolStripMenuItem(Localization.MenuName(c), null, (_, _) => Choose(c.Name)) { Checked = Localization.Override?.Name == c.Name });
+        menu.Items.Add(language);
         menu.Items.Add(Strings.Tray_OpenLogFolder, null, (_, _) => SetupProbes.Open(DataDir));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(Strings.Tray_Quit, null, (_, _) => Application.Exit());

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Globalization;
+using Microsoft.Win32;
 using System.Windows.Forms;
 
 namespace PadWin.Tests;
@@ -34,7 +36,7 @@ public class StartTests : TempData
     }
 
     [Fact]
-    public void TrayMenuOpensTheWindows()
+    public void TrayMenuOpensTheWindowsOffersTheAppleItemAndChoosesTheNextStartsLanguage()
     {
         // Quit is left to a real start: on Mono, Application.Exit's quit message goes to the
         // thread that first used WinForms, which in a test run may be another test's.
@@ -49,5 +51,28 @@ public class StartTests : TempData
         opened.ForEach(f => f.Close());
 
         Assert.Equal(["SettingsForm", "SetupForm", "ProfilesForm"], opened.Select(f => f.GetType().Name));
+
+        // The Apple item is there only while the device service is missing, looked at on each opening.
+        const string service = @"SYSTEM\CurrentControlSet\Services\Apple Mobile Device Service";
+        bool Offered() { tray.ContextMenuStrip.Show(); tray.ContextMenuStrip.Close(); return items[ApplePrereq.TrayItem].Available; }
+        Assert.True(Offered());
+        Registry.LocalMachine.CreateSubKey(service)!.Close();
+        try { Assert.False(Offered()); }
+        finally { Registry.LocalMachine.DeleteSubKey(service); }
+
+        // A language item records the choice for the next start and says so; the Windows item
+        // follows Windows again.
+        Directory.CreateDirectory(Config);
+        File.WriteAllText(Path.Combine(Config, "skip-apple-prereq.txt"), "1");
+        var said = new List<string>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => { said.Add(f.Text); f.Close(); });
+        timer.Start();
+        var languages = ((ToolStripMenuItem)items[Strings.Tray_Language]).DropDownItems.Cast<ToolStripItem>().ToList();
+        languages.Single(i => i.Text == "English").PerformClick();
+        Assert.Contains("language en" + Environment.NewLine, Start());
+        languages[0].PerformClick();
+        Assert.Contains($"language {CultureInfo.CurrentCulture.Name}" + Environment.NewLine, Start());
+        Assert.Equal([Strings.Language_RestartTitle, Strings.Language_RestartTitle], said);
     }
 }
