@@ -132,9 +132,9 @@ internal static class ApplePrereq
                     Theme.FillRounded(e.Graphics, new RectangleF(0.5f, 0.5f, mark.Width - 1, mark.Height - 1), Theme.Px(this, 10), Theme.AccentSoft);
                     using var font = Theme.Icon(16f);
                     using var brush = new SolidBrush(Theme.Accent);
+                    using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     e.Graphics.DrawString("\uE88E", font, brush,
-                        new RectangleF(0, 0, mark.Width, mark.Height),
-                        new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                        new RectangleF(0, 0, mark.Width, mark.Height), format);
                 };
                 Controls.Add(mark);
                 // 40 px mark plus a 12 px gap.

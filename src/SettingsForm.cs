@@ -111,6 +111,9 @@ public sealed class SettingsForm : Form {
         // Layout is suspended while all rows are torn down and re-added, so the stack is measured
         // once at ResumeLayout instead of once per row.
         _stack.SuspendLayout();
+        // The old rows are disposed, not only removed, so their handles don't build up per rebuild.
+        foreach (Control row in _stack.Controls.Cast<Control>().ToList())
+            row.Dispose();
         _stack.Controls.Clear();
 
         // ── General ─────────────────────────────────────────────────────────

@@ -298,8 +298,8 @@ public sealed partial class SetupForm : Form
 
             using var f = Theme.Icon(20);
             using var brush = new SolidBrush(Theme.OnAccent);
-            g.DrawString("\uE70A", f, brush, new RectangleF(0, 0, sz, sz),
-                new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+            using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            g.DrawString("\uE70A", f, brush, new RectangleF(0, 0, sz, sz), format);
         };
         row.Controls.Add(badge, 0, 0);
 

@@ -196,9 +196,8 @@ static class SetupProbes
             // After fifteen seconds the wait gives up and the method still returns true, because
             // the helper did start.
             process?.WaitForExit(15_000);  // WaitForExit() alone blocks without bound
-            // ExitCode throws if the process has not exited; the Win32Exception catch below does
-            // not cover that case.
-            Console.WriteLine($"[setup] firewall rule added (exit {process?.ExitCode})");
+            // ExitCode is read only once the process has exited; it throws before that.
+            Console.WriteLine($"[setup] firewall rule added (exit {(process?.HasExited == true ? process.ExitCode : null)})");
             return true;
         }
         catch (Win32Exception e) { Console.WriteLine($"[setup] firewall fix not run: {e.Message}"); return false; }

@@ -150,7 +150,7 @@ internal sealed class ShortcutBox : Control
         string text = _key is null ? (Focused ? Strings.KeyEditor_PressKeys : Strings.KeyEditor_ClickToRecord) : Label();
         Color color = _key is null ? Theme.TextTertiary : Theme.TextPrimary;
 
-        StringFormat format = new()
+        using StringFormat format = new()
         {
             LineAlignment = StringAlignment.Center,
             Trimming = StringTrimming.EllipsisCharacter,
