@@ -56,7 +56,7 @@ internal sealed class ActionEditor : FlowLayoutPanel
       Size = new(width, Row(font)),
       Margin = new(0, Theme.Px(scale, 8), 0, 0),
     };
-    if (ProfileActions.ShortcutOf(action, "windows") is var (key, mods))
+    if (ProfileActions.ShortcutOf(action, Host.Windows) is var (key, mods))
     {
       _shortcut.Key = key;
       _shortcut.Modifiers = mods;

@@ -17,10 +17,10 @@ public static class ModifierBits
     /// <summary>The modifier set a profile stores, resolved for Windows by
     /// the core.</summary>
     public static int FromProfile(int stored) =>
-        ObviNixInput.Call("modifiers.resolve", new { stored, platform = "windows" }).GetInt32();
+        ObviNixInput.Call("modifiers.resolve", new { stored, platform = Host.Windows }).GetInt32();
 
     /// <summary>Whether a literal modifier set reaches an app as keyboard
     /// shortcuts on Windows — the core's rule.</summary>
     public static bool MakesShortcuts(int literal) =>
-        ObviNixInput.Call("modifiers.makesShortcuts", new { literal, platform = "windows" }).GetBoolean();
+        ObviNixInput.Call("modifiers.makesShortcuts", new { literal, platform = Host.Windows }).GetBoolean();
 }

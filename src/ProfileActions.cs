@@ -77,7 +77,7 @@ public static class ProfileActions
     }
 
     // Per-host variants are resolved by the engine; the Windows one by default.
-    public static (KeySpec, int)? ShortcutOf(JsonNode? node, string host = "windows")
+    public static (KeySpec, int)? ShortcutOf(JsonNode? node, string host = Host.Windows)
     {
         var o = ShortcutNodeOf(node);
         if (o is null) return null;
@@ -116,7 +116,7 @@ public static class ProfileActions
         var shortcut = ObviNixInput.Call("shortcuts.withHostEdit", new
         {
             shortcut = JsonSerializer.SerializeToElement(original),
-            replacement = JsonSerializer.SerializeToElement(simple), host = "windows"
+            replacement = JsonSerializer.SerializeToElement(simple), host = Host.Windows
         });
         return (JsonObject)JsonNode.Parse(shortcut.GetRawText())!;
     }

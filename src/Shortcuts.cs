@@ -11,14 +11,14 @@ public static class Shortcuts
     /// <summary>The Undo shortcut for Windows, as the core defines it.</summary>
     public static KeyShortcutMessage Undo() =>
         KeyShortcutMessage.FromJson(
-            ObviNixInput.Call("shortcuts.undo", new { platform = "windows" }));
+            ObviNixInput.Call("shortcuts.undo", new { platform = Host.Windows }));
 
     /// <summary>The Redo shortcut for Windows, resolved by the core for the
     /// app key and the active profile.</summary>
     public static KeyShortcutMessage Redo(string? appKey, Profile? profile) =>
         KeyShortcutMessage.FromJson(
             ObviNixInput.Call("shortcuts.redo",
-                new { appKey, platform = "windows", profile = profile?.Json }));
+                new { appKey, platform = Host.Windows, profile = profile?.Json }));
 
     /// <summary>The guard: whether a shortcut may post on the active layout,
     /// by which path, and the notice to show, if any.</summary>
@@ -27,7 +27,7 @@ public static class Shortcuts
         var r = ObviNixInput.Call("shortcuts.guard", new {
             message = message.ToJson(),
             resolution = new { resolution.FoundOnLayout, resolution.FallbackTypes, resolution.Modifiers },
-            platform = "windows",
+            platform = Host.Windows,
             layoutName,
         });
         return new GuardDecision(

@@ -88,8 +88,8 @@ public sealed class TwoFingerRouter : CoreObject
             delivery,
             pan,
             fallbacks,
-            panScale = panScale,
-            host = "windows"
+            panScale,
+            host = Host.Windows
         });
         // Each output becomes one command in the core's order; callers should deliver them in that
         // order.

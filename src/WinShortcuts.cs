@@ -11,7 +11,7 @@ public sealed record PressedKey(PlanKind Kind, int Modifiers, string? KeyLabel, 
 /// <summary>Labels computed from the same shortcut data the sender uses.</summary>
 public static class ShortcutText
 {
-    public static string Modifiers(int stored) => ObviNixInput.Call("modifiers.label", new { modifiers = stored, host = "windows" }).GetString()!;
+    public static string Modifiers(int stored) => ObviNixInput.Call("modifiers.label", new { modifiers = stored, host = Host.Windows }).GetString()!;
     public static string LiteralModifiers(int literal) => Modifiers(StoredForLiteral(literal));
 
     /// <summary>
@@ -46,7 +46,7 @@ public static class ShortcutText
     {
         // With no Windows shortcut nothing is sent, so there are no labels; the Mac label is shown
         // only when the shortcut has host overrides.
-        if (ProfileActions.ShortcutOf(shortcut, "windows") is not (var key, var stored)) return null;
+        if (ProfileActions.ShortcutOf(shortcut, Host.Windows) is not (var key, var stored)) return null;
         var windows = Shortcut(key, stored, namedLabel);
         if (ProfileActions.HasHostOverrides(shortcut) && ProfileActions.ShortcutOf(shortcut, "mac") is (var mk, var ms))
             return (windows, MacShortcut(mk, ms, namedLabel));
