@@ -47,7 +47,7 @@ public static class H264Encoders
 			(fps, k) => $"-c:v h264_mf -hw_encoding 1 -scenario display_remoting -rate_control cbr -flags +low_delay -profile:v 100 -pix_fmt nv12 {Rate(fps, k)}",
 			(fps, k) => $"-c:v h264_mf -hw_encoding 1 -rate_control cbr -pix_fmt nv12 {Rate(fps, k)}",
 		]),
-		new("libx264", false,
+		new(Software, false,
 		[
 			(fps, k) => $"-c:v libx264 -preset ultrafast -tune zerolatency -profile:v baseline -pix_fmt yuv420p " +
 				$"-threads {Math.Clamp(Environment.ProcessorCount, 1, 8)} -keyint_min {fps * 2} -refs 1 {Rate(fps, k)} " +

@@ -177,16 +177,14 @@ static class SelfTest
             var nonAnsi = l.VkKeyScan('ω');
             add("vkKeyScan.nonAnsi", nonAnsi == -1, $"VkKeyScanExW='ω' -> {nonAnsi} (expected -1: not on AZERTY)");
 
-            var plan = ShortcutPlanner.Plan(KeySpec.FromChar("z", 29), 2, l, "tap");
-            // Modifiers 2 is Control alone. The planner must keep the AZERTY scan 0x11 for 'z' and
-            // must not add Shift.
-            add("plan.ctrlZ", plan.Kind == PlanKind.Key && plan.Key.Vk == 'Z' && plan.Key.Scan == 0x11 && plan.Modifiers == 2,
+            var plan = ShortcutPlanner.Plan(KeySpec.FromChar("z", 29), ModifierBits.Control, l, "tap");
+            // The planner must keep the AZERTY scan 0x11 for 'z' and must not add Shift.
+            add("plan.ctrlZ", plan.Kind == PlanKind.Key && plan.Key.Vk == 'Z' && plan.Key.Scan == 0x11 && plan.Modifiers == ModifierBits.Control,
                 $"{plan.Kind} vk 0x{plan.Key.Vk:X2} scan 0x{plan.Key.Scan:X2} mods {plan.Modifiers}");
 
             // AZERTY digits are shifted, so Ctrl+1 resolves to a tap with Control and Shift.
-            var digit = ShortcutPlanner.Plan(KeySpec.FromChar("1", 30), 2, l, "tap");
-            // Modifiers 3 is Control (2) plus Shift (1), which the digit needs on this layout.
-            add("plan.ctrl1", digit.Kind == PlanKind.Key && digit.Key.Vk == '1' && digit.Modifiers == 3,
+            var digit = ShortcutPlanner.Plan(KeySpec.FromChar("1", 30), ModifierBits.Control, l, "tap");
+            add("plan.ctrl1", digit.Kind == PlanKind.Key && digit.Key.Vk == '1' && digit.Modifiers == (ModifierBits.Control | ModifierBits.Shift),
                 $"{digit.Kind} vk 0x{digit.Key.Vk:X2} mods {digit.Modifiers} (AZERTY digits need Shift)");
 
             var at = ShortcutPlanner.Plan(KeySpec.FromChar("@", null), 0, l, "tap");

@@ -213,7 +213,7 @@ public sealed class SettingsForm : Form {
         Hint(Localization.Format(Strings.UI_6a40a84bec31, ver));
         Label help = Link(Strings.UI_2330946947ad);
         help.Click += (_, _) => {
-            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://garmerix.dev/apps/pad/setup") { UseShellExecute = true }); } catch { }
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(SetupProbes.SetupGuide) { UseShellExecute = true }); } catch { }
         };
 
         _stack.ResumeLayout();

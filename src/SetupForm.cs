@@ -468,14 +468,14 @@ public sealed partial class SetupForm : Form
         var opened = action switch
         {
             SetupAction.FixFirewall => FixFirewall(),
-            SetupAction.FixFirewallAndNetwork => FixFirewall() && (!_fixed || SetupProbes.Open("ms-settings:network-status")),
+            SetupAction.FixFirewallAndNetwork => FixFirewall() && (!_fixed || SetupProbes.Open(SetupProbes.NetworkSettings)),
             SetupAction.DownloadAdb => DownloadAdb(),
-            SetupAction.OpenNetworkSettings => SetupProbes.Open("ms-settings:network-status"),
-            SetupAction.OpenFirewallSettings => SetupProbes.Open("windowsdefender://network/"),
+            SetupAction.OpenNetworkSettings => SetupProbes.Open(SetupProbes.NetworkSettings),
+            SetupAction.OpenFirewallSettings => SetupProbes.Open(SetupProbes.FirewallSettings),
             SetupAction.OpenDriverUpdates => SetupProbes.Open(SetupProbes.DriverUpdates),
             SetupAction.GetAppleDevices => OpenStore(),
             SetupAction.GetITunes => OpenStore(),
-            SetupAction.OpenPenSettings => SetupProbes.Open("ms-settings:pen"),
+            SetupAction.OpenPenSettings => SetupProbes.Open(SetupProbes.PenSettings),
             SetupAction.OpenAndroidHelp => SetupProbes.Open("https://vendor.example/apps/pad/setup#android-usb"),
             SetupAction.OpenDownload => SetupProbes.Open("https://vendor.example/pad"),
             _ => true,
@@ -520,7 +520,7 @@ public sealed partial class SetupForm : Form
         // The platform-tools licence is Google's, not the app's, and "Get Platform Tools" does
         // not say so, so the terms are named before anything is fetched.
         var ask = Localization.Format(Strings.Adb_DownloadBody,
-            "37.0.1", "https://developer.android.com/studio/terms");
+            AdbPin.Version, AdbPin.LicenseUrl);
         // Cancel also returns true, because declining the download is not a failure to report.
         if (MessageBox.Show(this, ask, Strings.Adb_DownloadTitle,
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
@@ -538,13 +538,13 @@ public sealed partial class SetupForm : Form
         // page that did nothing.
         var task = AdbDownload.Job.Run(async () =>
         {
-            Console.WriteLine($"[usb] downloading adb 37.0.1 into {dest}");
+            Console.WriteLine($"[usb] downloading adb {AdbPin.Version} into {dest}");
             AdbDownloadResult result;
             try
             {
                 result = await AdbDownload.FetchAsync(Http,
-                    "https://dl.google.com/android/repository/platform-tools_r37.0.1-win.zip",
-                    "45f4d63113e895ebde0c90f194099a4676b6ac653bd28d54314a9e022bbc1a99", dest).ConfigureAwait(false);
+                    AdbPin.Url,
+                    AdbPin.Sha256, dest).ConfigureAwait(false);
             }
             catch (Exception e)
             {

@@ -99,9 +99,9 @@ static class SetupProbes
             // network profile bit is set: a hard NOT_CONNECTED, which is the one
             // state the probe is allowed to say "unknown" about.
             NetworkCategory? active =
-                (profileTypes & 4) != 0 ? NetworkCategory.Public
-                : (profileTypes & 2) != 0 ? NetworkCategory.Private
-                : (profileTypes & 1) != 0 ? NetworkCategory.Domain : null;
+                (profileTypes & SetupRules.ProfilePublic) != 0 ? NetworkCategory.Public
+                : (profileTypes & SetupRules.ProfilePrivate) != 0 ? NetworkCategory.Private
+                : (profileTypes & SetupRules.ProfileDomain) != 0 ? NetworkCategory.Domain : null;
 
             bool? onForActive = null;
             try

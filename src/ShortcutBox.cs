@@ -91,7 +91,7 @@ internal sealed class ShortcutBox : Control
         if ((keyData & Keys.Alt) != 0) modifiers |= ModAlt;
         // Keys has no Win modifier, so the left and right Win keys are read directly; a negative
         // state means pressed.
-        if (GetKeyState(0x5B) < 0 || GetKeyState(0x5C) < 0) modifiers |= ModWin;
+        if (GetKeyState(KeyTables.VK_LWIN) < 0 || GetKeyState(KeyTables.VK_RWIN) < 0) modifiers |= ModWin;
 
         ushort vk = (ushort)code;
         string? named = NamedFor(vk);

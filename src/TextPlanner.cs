@@ -8,17 +8,17 @@ namespace PadWin;
 public static class TextPlanner
 {
     /// <summary>Return, as applications read it.</summary>
-    public static readonly KeyStroke Return = new(0x0D, 0x1C, Extended: false);
+    public static readonly KeyStroke Return = new(KeyTables.VK_RETURN, 0x1C, Extended: false);
 
     /// <summary>
     /// Tab, sent as the key so the host moves focus the way a real Tab would.
     /// </summary>
-    public static readonly KeyStroke Tab = new(0x09, 0x0F, Extended: false);
+    public static readonly KeyStroke Tab = new(KeyTables.VK_TAB, 0x0F, Extended: false);
 
     /// <summary>
     /// Backspace, used to delete the characters a replacement overwrites before the caret.
     /// </summary>
-    public static readonly KeyStroke Backspace = new(0x08, 0x0E, Extended: false);
+    public static readonly KeyStroke Backspace = new(KeyTables.VK_BACK, 0x0E, Extended: false);
 
     /// <summary>
     /// The keystroke sequence that types <paramref name="text"/> while first deleting
