@@ -29,13 +29,13 @@ internal sealed class ActionEditor : FlowLayoutPanel
     Margin = new Padding(0);
     Font = font;
 
-    List<FluentDropDown.Option> chosen = [];
+    List<FluentDropDown.Option> options = [];
     if (defaultAction != null)
-      chosen.Add(new(DefaultChoice, Localization.Format(Strings.Action_Default, ActionText.Describe(defaultAction, namedLabel))));
+      options.Add(new(DefaultChoice, Localization.Format(Strings.Action_Default, ActionText.Describe(defaultAction, namedLabel))));
     foreach (string t in CoreConstants.Vocabulary("actionType"))
-      chosen.Add(new(t, ActionText.Type(t)));
+      options.Add(new(t, ActionText.Type(t)));
 
-    _type.Options = chosen;
+    _type.Options = options;
     _type.Font = font;
     _type.Size = new(width, Row(font));
     _type.AccessibleName = Strings.KeyEditor_Does;
@@ -45,8 +45,8 @@ internal sealed class ActionEditor : FlowLayoutPanel
       : stored;
     // An action the list doesn't offer is still shown honestly instead of silently
     // becoming something else.
-    if (_type.SelectedValue != null && chosen.All(c => c.Value != _type.SelectedValue))
-      _type.Options = chosen.Append(new(_type.SelectedValue, ActionText.Type(_type.SelectedValue))).ToList();
+    if (_type.SelectedValue != null && options.All(c => c.Value != _type.SelectedValue))
+      _type.Options = options.Append(new(_type.SelectedValue, ActionText.Type(_type.SelectedValue))).ToList();
     _type.SelectionChanged += (_, _) => { Arrange(); Changed?.Invoke(this, EventArgs.Empty); };
     AddLabeled(Strings.KeyEditor_Does, _type);
 

@@ -1,6 +1,6 @@
 namespace PadWin;
 
-/// <summary>The outcome of <see cref="AdbTools.DownloadAndInstallAdb"/>.</summary>
+/// <summary>The outcome of <see cref="AdbDownload.FetchAsync"/>.</summary>
 public enum AdbDownloadResult
 {
     /// <summary>Downloaded, verified, and put in place.</summary>

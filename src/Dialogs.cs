@@ -8,7 +8,7 @@ internal abstract class EditDialog : Form
 {
   protected readonly FlowLayoutPanel Stack;
   protected readonly FluentButton SaveButton;
-  protected readonly FluentButton CancelButton2;
+  protected readonly FluentButton DismissButton;
   protected readonly Label ProblemLabel;
   protected readonly Font BodyFont;
   protected readonly int Inner;
@@ -52,7 +52,7 @@ internal abstract class EditDialog : Form
       AccessibleName = saveText,
       AccessibleRole = AccessibleRole.PushButton,
     };
-    CancelButton2 = new()
+    DismissButton = new()
     {
       Text = Strings.Common_Cancel,
       Font = BodyFont,
@@ -62,7 +62,7 @@ internal abstract class EditDialog : Form
       AccessibleRole = AccessibleRole.PushButton,
     };
     SaveButton.Click += (_, _) => { if (CanSave()) { DialogResult = DialogResult.OK; Close(); } };
-    CancelButton2.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
+    DismissButton.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
 
     ProblemLabel = Fluent.Text("", Theme.Scaled(Theme.Caption, textScale), Theme.TextSecondary, Inner, Theme.Bg);
   }
@@ -79,9 +79,9 @@ internal abstract class EditDialog : Form
       Margin = new(0, Theme.Px(this, 16), 0, 0),
     };
     SaveButton.Margin = new(0);
-    CancelButton2.Margin = new(0, 0, Theme.Px(this, 8), 0);
+    DismissButton.Margin = new(0, 0, Theme.Px(this, 8), 0);
     bar.Controls.Add(SaveButton);
-    bar.Controls.Add(CancelButton2);
+    bar.Controls.Add(DismissButton);
     ProblemLabel.Margin = new(0, Theme.Px(this, 12), 0, 0);
     Stack.Controls.Add(ProblemLabel);
     Stack.Controls.Add(bar);
@@ -90,7 +90,7 @@ internal abstract class EditDialog : Form
     Stack.Layout += (_, _) => Fit();
     Fit();
     // The problem line and Save from what the fields already hold.
-    Refresh2();
+    RefreshProblem();
   }
 
   private void Fit()
@@ -102,7 +102,7 @@ internal abstract class EditDialog : Form
   // The Save gate and the problem line, recomputed whenever a field changes.
   protected abstract string? Problem();
 
-  protected void Refresh2()
+  protected void RefreshProblem()
   {
     string? p = Problem();
     ProblemLabel.Text = p ?? "";
@@ -114,7 +114,7 @@ internal abstract class EditDialog : Form
   // Save: re-check before closing.
   private bool CanSave()
   {
-    Refresh2();
+    RefreshProblem();
     return Problem() == null;
   }
 
@@ -192,7 +192,7 @@ internal sealed class KeyDialog : EditDialog
     _name.Margin = new(0, Theme.Px(this, 4), 0, 0);
     _name.Text = key?.Name ?? "";
     _name.AccessibleName = Strings.KeyEditor_Name;
-    _name.TextChanged += (_, _) => Refresh2();
+    _name.TextChanged += (_, _) => RefreshProblem();
     Stack.Controls.Add(_name);
 
     Caption(Strings.KeyEditor_Group);
@@ -216,19 +216,19 @@ internal sealed class KeyDialog : EditDialog
     _groupName.Margin = new(0, Theme.Px(this, 6), 0, 0);
     _groupName.AccessibleName = Strings.KeyEditor_NewGroupName;
     _groupName.PlaceholderText = Strings.KeyEditor_NewGroupName;
-    _groupName.TextChanged += (_, _) => Refresh2();
+    _groupName.TextChanged += (_, _) => RefreshProblem();
     Stack.Controls.Add(_groupName);
 
     _group.SelectionChanged += (_, _) =>
     {
       _groupName.Visible = _group.SelectedValue == NewGroup;
-      Refresh2();
+      RefreshProblem();
     };
     _groupName.Visible = _group.SelectedValue == NewGroup;
 
     _action = new(key?.Action, null, namedLabel, hkl, BodyFont, Inner, this);
     _action.Margin = new(0, Theme.Px(this, 12), 0, 0);
-    _action.Changed += (_, _) => Refresh2();
+    _action.Changed += (_, _) => RefreshProblem();
     Stack.Controls.Add(_action);
 
     // The key body's colour as a named choice. Default = no override.
@@ -274,7 +274,7 @@ internal sealed class ActionDialog : EditDialog
     Func<string, string> namedLabel, nint hkl, float textScale) : base(title, Strings.Common_Save, textScale)
   {
     _action = new(action, defaultAction, namedLabel, hkl, BodyFont, Inner, this);
-    _action.Changed += (_, _) => Refresh2();
+    _action.Changed += (_, _) => RefreshProblem();
     Stack.Controls.Add(_action);
     Finish();
   }

@@ -65,7 +65,7 @@ internal sealed class DuplicateDialog : EditDialog
         {
             // Picking an app clears a typed exe; whichever came last wins.
             if (_apps.SelectedIndex >= 0) _exe.Text = "";
-            Refresh2();
+            RefreshProblem();
         };
         Stack.Controls.Add(_apps);
         // With no running apps the list stays empty at its 3-row minimum and this caption points
@@ -83,7 +83,7 @@ internal sealed class DuplicateDialog : EditDialog
         {
             // ...and typing an exe always wins the other way.
             if (_exe.Text.Length > 0) _apps.ClearSelected();
-            Refresh2();
+            RefreshProblem();
         };
         Stack.Controls.Add(_exe);
         Finish();

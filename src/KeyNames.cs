@@ -14,12 +14,12 @@ internal static class KeyNames
 
     public static string? Named(string named, nint hkl)
     {
-        if (KeyTables.NamedToVk(named) is not var (vk, xe)) return null;
+        if (KeyTables.NamedToVk(named) is not var (vk, extended)) return null;
 
         uint scan = KeyboardLayouts.MapVirtualKeyEx(vk, MapVkToVscEx, hkl);
         // The key counts as extended if the table says so, if the scan code has an E0 prefix, or
         // if the key code is an extended one.
-        return Of(new((ushort)vk, (ushort)(scan & 0xFF), xe || (scan & 0xFF00) == 0xE000 || KeyTables.IsExtendedVk(vk)));
+        return Of(new(vk, (ushort)(scan & 0xFF), extended || (scan & 0xFF00) == 0xE000 || KeyTables.IsExtendedVk(vk)));
     }
 
     public static string? Of(KeyStroke key)

@@ -19,7 +19,7 @@ public static class KeyboardLayouts
     public static uint MapVirtualKeyEx(uint code, uint mapType, nint hkl) => MapVirtualKeyExW(code, mapType, hkl);
 
     /// <summary>The layout's handle, or 0 when it can't be loaded (the reason in GetLastWin32Error).</summary>
-    public static nint Load(string kliD) => LoadKeyboardLayoutW(kliD, KLF_NOTELLSHELL);
+    public static nint Load(string klid) => LoadKeyboardLayoutW(klid, KLF_NOTELLSHELL);
 
     public static void Unload(nint hkl) => UnloadKeyboardLayout(hkl);
 
@@ -84,7 +84,7 @@ public static class KeyboardLayouts
     }
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint LoadKeyboardLayoutW(string kliD, uint flags);
+    private static extern nint LoadKeyboardLayoutW(string klid, uint flags);
 
     [DllImport("user32.dll")]
     private static extern bool UnloadKeyboardLayout(nint hkl);

@@ -145,11 +145,11 @@ static class SelfTest
 
     static void French(Action<string, bool, string> add)
     {
-        const string kliD = "0000040C";
-        var azerty = KeyboardLayouts.Load(kliD);
+        const string klid = "0000040C";
+        var azerty = KeyboardLayouts.Load(klid);
         if (azerty == 0)
         {
-            add("frenchLayout", false, $"LoadKeyboardLayout({kliD}) failed, error {Marshal.GetLastWin32Error()}");
+            add("frenchLayout", false, $"LoadKeyboardLayout({klid}) failed, error {Marshal.GetLastWin32Error()}");
             return;
         }
         add("frenchLayout", true, $"HKL 0x{(long)azerty:X8}");

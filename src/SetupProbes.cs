@@ -113,7 +113,7 @@ static class SetupProbes
             }
             catch { /* FirewallEnabled is indexed by the bit; an odd value throws. */ }
 
-            int bits = 0, blocked = 0;
+            int allowed = 0, blocked = 0;
             foreach (dynamic rule in policy.Rules)
             {
                 try
@@ -130,7 +130,7 @@ static class SetupProbes
                     int profiles = (int)rule.Profiles;
                     // Allow and block profile masks are kept apart, since a block on a profile
                     // overrides an allow on that same profile.
-                    if ((int)rule.Action == NET_FW_ACTION_ALLOW) bits |= profiles;
+                    if ((int)rule.Action == NET_FW_ACTION_ALLOW) allowed |= profiles;
                     else if ((int)rule.Action == NET_FW_ACTION_BLOCK) blocked |= profiles;
                 }
                 catch { /* a rule without these properties is skipped, never fatal */ }
@@ -138,7 +138,7 @@ static class SetupProbes
 
             // The network name is looked up only when some profile is active; a NOT_CONNECTED host
             // has no network worth naming.
-            return new FirewallFacts(onForActive, bits, blocked, active,
+            return new FirewallFacts(onForActive, allowed, blocked, active,
                 active is null ? null : ConnectedNetworkName());
         }
         catch (Exception e)

@@ -67,13 +67,13 @@ internal sealed class ShortcutDialog : EditDialog
         // Runs before the handlers are attached, so the initial switch states come from the
         // preloaded modifiers.
         Sync();
-        _box.Changed += (_, _) => { Sync(); Refresh2(); };
+        _box.Changed += (_, _) => { Sync(); RefreshProblem(); };
         foreach (var t in _mods)
             t.CheckedChanged += (_, _) =>
             {
                 if (_syncing) return;
                 _box.Modifiers = FromSwitches();
-                Refresh2();
+                RefreshProblem();
             };
         Stack.Controls.Add(row);
         Finish();

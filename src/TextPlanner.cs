@@ -32,11 +32,11 @@ public static class TextPlanner
         var steps = new List<TextStep>();
         // While Ctrl, Alt or Win is held, a layout key would fire a shortcut, so every character
         // goes as a Unicode packet instead.
-        var packets = !state.ShortcutModsHeld;
+        var useKeys = !state.ShortcutModsHeld;
         // The clamp makes a negative count delete nothing and caps a runaway count at 10000
         // presses.
         for (var i = 0; i < Math.Clamp(replaceBefore, 0, 10000); i++)
-            steps.Add(packets ? TextStep.Press(Backspace) : TextStep.Packet("\u0008"));
+            steps.Add(useKeys ? TextStep.Press(Backspace) : TextStep.Packet("\u0008"));
         for (var i = 0; i < text.Length; i++)
         {
             var ch = text[i];
@@ -53,17 +53,17 @@ public static class TextPlanner
             }
             else if (ch is '\n' or '\r')
             {
-                steps.Add(packets ? TextStep.Press(Return) : TextStep.Packet("\r"));
+                steps.Add(useKeys ? TextStep.Press(Return) : TextStep.Packet("\r"));
             }
             else if (ch == '\t')
             {
-                steps.Add(packets ? TextStep.Press(Tab) : TextStep.Packet("\t"));
+                steps.Add(useKeys ? TextStep.Press(Tab) : TextStep.Packet("\t"));
             }
             else
             {
                 // Falls back to a Unicode packet when no plain key or Shift combination produces
                 // the character on the host layout.
-                steps.Add(packets && LayoutKey(ch, layout, state) is { } key ? key : TextStep.Packet(ch.ToString()));
+                steps.Add(useKeys && LayoutKey(ch, layout, state) is { } key ? key : TextStep.Packet(ch.ToString()));
             }
         }
 
