@@ -40,7 +40,7 @@ public abstract class CoreObject : IDisposable
                 ?? throw new ArgumentException("arguments must be an object", nameof(args)));
         // Added after serialization, so a "handle" member in args is overwritten by this object's
         // own handle.
-        obj["handle"] = (JsonNode)CoreHandle;
+        obj["handle"] = CoreHandle;
         return ObviNixInput.Call(method, obj);
     }
 

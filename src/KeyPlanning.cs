@@ -50,7 +50,7 @@ public static class ShortcutPlanner
             return new ShortcutPlan(PlanKind.Key, Stroke(vk, layout, extended), modifiers, null, null);
         }
         if (!string.IsNullOrEmpty(key.Char))
-            return PlanChar(key.Char, (int?)key.Hid, modifiers, layout, phase);
+            return PlanChar(key.Char, key.Hid, modifiers, layout, phase);
         if (key.Hid is not int hid)
             return ShortcutPlan.Unavailable("empty key");
         return Positional(hid, modifiers, layout) ?? ShortcutPlan.Unavailable(
@@ -96,7 +96,7 @@ public static class ShortcutPlanner
         }
 
         // The US position is considered only when a HID usage came with the character.
-        var resolved = hid is int h ? Positional(h, modifiers, layout) : (ShortcutPlan?)null;
+        var resolved = hid is int h ? Positional(h, modifiers, layout) : null;
         string? shortcutCharacter = resolved is { } positional ? ShortcutCharacter(positional.Key, modifiers, layout) : null;
         var guard = Shortcuts.Guard(new(KeySpec.FromChar(text, hid), modifiers, phase, false),
             new(false, shortcutCharacter, modifiers), layout.Name);
@@ -112,9 +112,8 @@ public static class ShortcutPlanner
 
     private static string? ShortcutCharacter(KeyStroke key, int modifiers, IKeyLayout layout)
     {
-        ushort letterVk = key.Vk;
         // Letter VKs are reported lowercase: 0x41 + 32 gives 'a'.
-        if (letterVk is >= (ushort)'A' and <= (ushort)'Z')
+        if (key.Vk is >= 'A' and <= 'Z')
             return ((char)(key.Vk + 32)).ToString();
         return layout.Translate(key.Vk, key.Scan, (modifiers & Shift) != 0, false);
     }
